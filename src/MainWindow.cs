@@ -204,7 +204,7 @@ namespace Example09_Blur
 
 			//int → double のシーケンスを生成する
 			var seq = from t in Enumerable.Range(0, max) 
-			          select (double)t / (double)fps;
+			          select (double)t / fps;
 
 			//AVI用のストリーム
 			AviFile.VideoStream stream = null;
@@ -224,10 +224,7 @@ namespace Example09_Blur
 			//////////////////////////////////////////////////////
 			//1フレーム分の絵を描く
 			//////////////////////////////////////////////////////
-			foreach (var t in seq) {
-				//表示時間(秒)
-				var displayTime = (double)t;
-
+			foreach (var displayTime in seq) {
 				//↑までのフレーム数
 				i++;
 
